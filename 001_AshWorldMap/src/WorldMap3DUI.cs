@@ -1222,7 +1222,7 @@ namespace AshWorldMap
             title.AddThemeFontSizeOverride("font_size", 26);
             _canvas.AddChild(title);
 
-            bool dev = AshForge.ModLoader.DevConsole.Enabled;
+            bool dev = AshForge.NativeKit.Shared.DevSession;
             string hint = dev
                 ? "RMB orbit · MMB pan · wheel dolly · Shift+wheel zoom · WASD/QE move · F focus  |  V debug view · U flora · I data"
                 : "RMB orbit · MMB pan · wheel dolly · Shift+wheel zoom · WASD/QE move · F focus";
@@ -1392,7 +1392,7 @@ namespace AshWorldMap
             GlobeScatter.SetDetailVisible(_dist - Radius < 12f);
             GlobeScatter.SetHeroVisible(_dist - Radius < 78f);
             GlobeBake.Pump();
-            if (AshForge.ModLoader.DevConsole.Enabled)
+            if (AshForge.NativeKit.Shared.DevSession)
             {
                 PerfTick();
                 RefreshDevHud();
@@ -1793,6 +1793,42 @@ namespace AshWorldMap
                 WorldMap.Log("planet: load " + fileName + " failed: " + e.Message);
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The procedural planet as PlanetW×PlanetH RGB8 bytes, laid out as the SphereMesh UVs:
+        /// u = x/W runs once around the longitude, v = y/H from the north pole (v 0) to the south.
+        /// Elevation and moisture are two Fbm fields; latitude and height set the temperature.
+        /// </summary>
+        private static byte[] ComputePlanetPixels()
+        {
+            var px = new byte[PlanetW * PlanetH * 3];
+            for (int y = 0; y < PlanetH; y++)
+            {
+                float v = (y + 0.5f) / PlanetH;
+                float lat = Mathf.Abs(0.5f - v) * 2f;                 // 0 at the equator, 1 at the poles
+                for (int x = 0; x < PlanetW; x++)
+                {
+                    float u = (x + 0.5f) / PlanetW;
+                    // fy is halved so the noise cells stay square on the 2:1 map.
+                    float elev = Fbm(u, v * 0.5f);
+                    float moist = Fbm(u, v * 0.5f + 17.3f);
+                    float temp = 1f - lat - Mathf.Max(0f, elev - 0.6f) * 1.5f;
+                    Color c;
+                    if (elev < 0.42f) c = DeepSea.Lerp(Sea, elev / 0.42f);
+                    else if (elev < 0.5f) c = Sea.Lerp(Shallow, (elev - 0.42f) / 0.08f);
+                    else if (temp < 0.12f) c = Snow;
+                    else if (elev < 0.515f) c = Beach;
+                    else if (elev > 0.7f) c = Rock.Lerp(Snow, Mathf.Clamp((elev - 0.7f) / 0.1f, 0f, 1f));
+                    else if (temp < 0.3f) c = Tundra;
+                    else if (moist < 0.4f) c = temp > 0.6f ? Desert : Savanna;
+                    else if (moist < 0.55f) c = Grass;
+                    else c = temp > 0.65f ? Jungle : Forest;
+                    int i = (y * PlanetW + x) * 3;
+                    px[i] = ToByte(c.R); px[i + 1] = ToByte(c.G); px[i + 2] = ToByte(c.B);
+                }
+            }
+            return px;
         }
 
         private static byte ToByte(float v) => (byte)Mathf.Clamp(v * 255f, 0f, 255f);

@@ -44,15 +44,15 @@ namespace AshWorldMap
 ";
 
         // ==== display: replace the slope line with an analytic normal ====
-        // central differences of the elevation texture in the east/north directions give the normal `na`.
+        // central differences of the elevation texture in the east/north directions give the normal `_na`.
         private const string AnalyticNormal =
 @"    vec2 _nuv = fract(vec2(lon / 6.2831853 + 0.5, cv));
     vec2 _ndu = vec2(0.0016, 0.0), _ndv = vec2(0.0, 0.0016);
     float _nex = clamp(textureLod(elevation_tex, _nuv + _ndu, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, _nuv - _ndu, 0.0).r, 0.0, 1.0);
     float _ney = clamp(textureLod(elevation_tex, _nuv + _ndv, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, _nuv - _ndv, 0.0).r, 0.0, 1.0);
     vec3 _neast = normalize(cross(vec3(0.0, 1.0, 0.0), dn)); vec3 _nnorth = cross(dn, _neast);
-    vec3 na = normalize(dn - (_neast * _nex + _nnorth * _ney) * mtn_height * 6.0);
-    float slope = 1.0 - clamp(dot(na, dn), 0.0, 1.0);";
+    vec3 _na = normalize(dn - (_neast * _nex + _nnorth * _ney) * mtn_height * 6.0);
+    float slope = 1.0 - clamp(dot(_na, dn), 0.0, 1.0);";
 
         // ==== bake: triPlane detile -> flat per-layer average (layer_avg) ====
         private const string TriPlaneOld =
@@ -99,7 +99,7 @@ namespace AshWorldMap
     vec3 dd2 = mtnDisp(normalize(VERTEX + bt * e)) - d0;
     vec3 nrm = normalize(cross(dd1, dd2));
     if (dot(nrm, n) < 0.0) nrm = -nrm;
-    ln = nrm; lp = d0; VERTEX = d0;
+    ln = nrm; lp = d0; v_base = normalize(VERTEX); VERTEX = d0;
 }";
         // The plane's UV is mapped to a latitude/longitude direction on the globe (respecting lon_off, lon_sign,
         // lat_sign and swap_xz) and written straight to clip space, with Y flipped so texture row 0 = cv 0.
@@ -111,7 +111,7 @@ namespace AshWorldMap
     float _bcl = cos(_blat);
     vec3 _bdir = (swap_xz < 0.5) ? vec3(_bcl * cos(_bA), sin(_blat), -_bcl * sin(_bA)) : vec3(_bcl * sin(_bA), sin(_blat), _bcl * cos(_bA));
     float _be = clamp(textureLod(elevation_tex, buv, 0.0).r, 0.0, 1.0);
-    lp = _bdir * (1.0 + _be * mtn_height * 0.20);
+    lp = _bdir * (1.0 + _be * mtn_height * 0.20); v_base = _bdir;
     vec2 _bdu = vec2(0.0016, 0.0), _bdv = vec2(0.0, 0.0016);
     float _bex = clamp(textureLod(elevation_tex, buv + _bdu, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, buv - _bdu, 0.0).r, 0.0, 1.0);
     float _bey = clamp(textureLod(elevation_tex, buv + _bdv, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, buv - _bdv, 0.0).r, 0.0, 1.0);
@@ -129,7 +129,7 @@ namespace AshWorldMap
                 + biome(p, w, 15.0, 4.0, slope) * wRock      // rock: steeper -> scree
                 + biome(p, w, 20.0, 1.0, 0.0) * wTun         // tundra (single)
                 + biome(p, w, 3.0, 6.0, T) * wSand           // desert: hotter -> dunes
-                + biome(p, w, 9.0, 1.0, 0.0) * wFor          // forest (single)
+                + triA(pcan, w, 9.0) * wFor                  // forest CANOPY (coarser tiling -> big readable crowns)
                 + biome(p, w, 10.0, 4.0, M) * wSav           // savanna: wetter -> plains
                 + biome(p, w, 0.0, 3.0, M) * wGr             // grass: wetter -> lusher
                 + biome(p, w, 14.0, 1.0, 0.0) * wDirt        // dirt (single)
@@ -175,7 +175,8 @@ namespace AshWorldMap
     // all-biome blend, smoothly crossfaded by confidence. Exact where it matters, seam-free, and the expensive path
     // only runs on the minority of mixed pixels.
     float conf = w0 / (w0 + max(w1v, 0.0) + 1e-5);
-    vec3 cheap = clamp(Mcol * biomeRatio(p, w, s0, c0, e0), 0.0, 1.0);
+    vec3 cheap = clamp(Mcol * biomeRatio((s0 == 9.0) ? pcan : p, w, s0, c0, e0), 0.0, 1.0);   // forest grain at the live canopy tiling
+    float mv = vn3s(lp * 0.85 + 64.0 + world_seed) - 0.5;   // still read by the live dry-ground warmth after this block
     vec3 landc;
     if (conf > 0.90) {
         landc = cheap;                                  // one biome dominates -> cheap is exact
@@ -184,7 +185,7 @@ namespace AshWorldMap
                  + biome(p, w, 15.0, 4.0, slope) * wRock
                  + biome(p, w, 20.0, 1.0, 0.0) * wTun
                  + biome(p, w, 3.0, 6.0, T) * wSand
-                 + biome(p, w, 9.0, 1.0, 0.0) * wFor
+                 + triA(pcan, w, 9.0) * wFor
                  + biome(p, w, 10.0, 4.0, M) * wSav
                  + biome(p, w, 0.0, 3.0, M) * wGr
                  + biome(p, w, 14.0, 1.0, 0.0) * wDirt
@@ -367,10 +368,11 @@ namespace AshWorldMap
             code = Rep(code, "varying vec3 lp;", "uniform vec3 layer_avg[32];\nvarying vec3 lp;");
             code = Rep(code, TriPlaneOld, TriPlaneAvg);
             code = Rep(code, VertOld, VertGrid);
-            // bake ONLY the low-freq land macro; ocean/water/shading stay live
+            // bake ONLY the low-freq land macro; ocean/water/shading stay live. It replaces the LAST ALBEDO write (the
+            // colour grade), so the water mix and the grade never reach the baked texture.
             code = Rep(code,
-                "        ALBEDO = base * (ambient + (1.0 - ambient) * ndl * 0.85);",
-                "        ALBEDO = landc;   // FREQ-SEP: bake the low-freq land macro only; ocean/water/shading stay live");
+                "    ALBEDO = clamp((ALBEDO - 0.5) * 1.08 + 0.5, 0.0, 2.0);           // +8% contrast",
+                "    ALBEDO = landc;   // FREQ-SEP: bake the low-freq land macro only; ocean/water/shading stay live");
             return code;
         }
 
@@ -386,13 +388,14 @@ varying vec3 lp;");
             code = Rep(code, "void vertex() {",
                 BiomeRatioFn + "void vertex() {");
             // Elevation comes from the same texture the bake used rather than from the vertex
-            // radius, so display and baked rows agree. fract wraps the longitude seam.
-            code = Rep(code, "    float elev = clamp((r - 1.0) / 0.06, 0.0, 1.0);",
-                "    float elev = clamp(textureLod(elevation_tex, fract(vec2(lon / 6.2831853 + 0.5, cv)), 0.0).r * mtn_height / 0.3, 0.0, 1.0);");
-            // slope and lighting use the analytic normal `na` instead of the interpolated ln
+            // radius, so display and baked rows agree. fract wraps the longitude seam. / 0.8 is the live (r - 1.0) / 0.16
+            // at the bake radius r = 1 + e * mtn_height * 0.20 (VertGrid).
+            code = Rep(code, "    float elev = clamp((r - 1.0) / 0.16, 0.0, 1.0);",
+                "    float elev = clamp(textureLod(elevation_tex, fract(vec2(lon / 6.2831853 + 0.5, cv)), 0.0).r * mtn_height / 0.8, 0.0, 1.0);");
+            // slope and lighting use the analytic normal `_na` instead of the interpolated ln (slope) and the live N (ndl)
             code = Rep(code, "    float slope = 1.0 - clamp(dot(normalize(ln), dn), 0.0, 1.0);", AnalyticNormal);
-            code = Rep(code, "        float ndl = max(dot(normalize(ln), normalize(light_dir)), 0.0);",
-                "        float ndl = max(dot(na, normalize(light_dir)), 0.0);");
+            code = Rep(code, "        float ndl = clamp(dot(N, normalize(light_dir)), 0.0, 1.0);",
+                "        float ndl = clamp(dot(_na, normalize(light_dir)), 0.0, 1.0);");
             code = Rep(code, LandcBlockOld, LandcBlockNew);
             return code;
         }

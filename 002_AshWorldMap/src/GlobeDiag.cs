@@ -122,16 +122,16 @@ static class GlobeDiag
         // The live elevation comes from the vertex radius; this re-derives it from the elevation
         // texture at the pixel's longitude/latitude so the diag blend sees per-pixel elevation.
         src = Rep(src,
-            "    float elev = clamp((r - 1.0) / 0.06, 0.0, 1.0);",
-            "    float elev = clamp(textureLod(elevation_tex, fract(vec2(lon / 6.2831853 + 0.5, cv)), 0.0).r * mtn_height / 0.3, 0.0, 1.0);");
+            "    float elev = clamp((r - 1.0) / 0.16, 0.0, 1.0);",
+            "    float elev = clamp(textureLod(elevation_tex, fract(vec2(lon / 6.2831853 + 0.5, cv)), 0.0).r * mtn_height / 0.8, 0.0, 1.0);");
         // The mesh-normal slope is swapped for the analytic normal, so slope, and the rock variant
         // keyed on it, follow the texture rather than the tessellated mesh.
         src = Rep(src,
             "    float slope = 1.0 - clamp(dot(normalize(ln), dn), 0.0, 1.0);",
             AnalyticNormal);
         src = Rep(src,
-            "        ALBEDO = base * (ambient + (1.0 - ambient) * ndl * 0.85);",
-            "        ALBEDO = base * (ambient + (1.0 - ambient) * ndl * 0.85);\n" + DiagBlock);
+            "    ALBEDO = clamp((ALBEDO - 0.5) * 1.08 + 0.5, 0.0, 2.0);           // +8% contrast",
+            "    ALBEDO = clamp((ALBEDO - 0.5) * 1.08 + 0.5, 0.0, 2.0);           // +8% contrast\n" + DiagBlock);
         return src;
     }
 
@@ -179,8 +179,8 @@ vec3 biomeAvgB(float start, float cnt, float sel) {
     float _nex = clamp(textureLod(elevation_tex, _nuv + _ndu, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, _nuv - _ndu, 0.0).r, 0.0, 1.0);
     float _ney = clamp(textureLod(elevation_tex, _nuv + _ndv, 0.0).r, 0.0, 1.0) - clamp(textureLod(elevation_tex, _nuv - _ndv, 0.0).r, 0.0, 1.0);
     vec3 _neast = normalize(cross(vec3(0.0, 1.0, 0.0), dn)); vec3 _nnorth = cross(dn, _neast);
-    vec3 na = normalize(dn - (_neast * _nex + _nnorth * _ney) * mtn_height * 6.0);
-    float slope = 1.0 - clamp(dot(na, dn), 0.0, 1.0);";
+    vec3 _na = normalize(dn - (_neast * _nex + _nnorth * _ney) * mtn_height * 6.0);
+    float slope = 1.0 - clamp(dot(_na, dn), 0.0, 1.0);";
 
     /// <summary>
     /// The debug branch is spliced after the final ALBEDO write, so it overrides the lit colour; a
@@ -212,7 +212,7 @@ vec3 biomeAvgB(float start, float cnt, float sel) {
             float dmv = vn3s(lp * 0.85 + 64.0 + world_seed) - 0.5;
             Mc *= 1.0 + dmv * 0.5 * macro_var; Mc.r *= 1.0 + dmv * 0.14 * macro_var; Mc.b *= 1.0 - dmv * 0.12 * macro_var;
             Mc = clamp(Mc, 0.0, 1.0);
-            vec3 grn = biomeRatio(p, w, dst, dcn, dse);
+            vec3 grn = biomeRatio((dst == 9.0) ? pcan : p, w, dst, dcn, dse);
             vec3 bk = clamp(Mc * mix(vec3(1.0), grn, dgstr), 0.0, 1.0);
             float bth = dw0 * 0.10;
             float bcount = step(bth,wGr)+step(bth,wSand)+step(bth,wSav)+step(bth,wFor)+step(bth,wSwa)+step(bth,wRock)+step(bth,wSnow)+step(bth,wTun)+step(bth,wBad)+step(bth,wBea)+step(bth,wIce);

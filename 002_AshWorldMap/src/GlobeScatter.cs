@@ -67,7 +67,7 @@ namespace AshWorldMap
             _floraOn = v;
             // Only base and grass nodes are toggled; the hero nodes keep their own visibility
             // flag.
-            foreach (var n in _nodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v;
+            foreach (var n in _nodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v && _detailVis;
             foreach (var n in _grassNodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v;
             if (!v) GrassStatus = "off (flora hidden)";
         }
@@ -291,7 +291,7 @@ namespace AshWorldMap
                     return;
                 }
                 _baker.Pump();
-                if (!_baker.Done) return;
+                if (!_baker.Done && !_baker.Failed) return;
                 if (!_baker.Failed && _baker.Card != null)
                 {
                     // Card fade off; the hero cards get their own near band below.
@@ -352,8 +352,8 @@ namespace AshWorldMap
         {
             if (vis == _detailVis) return;
             _detailVis = vis;
-            // While all flora is hidden, only the flag is recorded; SetVisible later applies its
-            // own value to _nodes.
+            // While all flora is hidden, only the flag is recorded; SetVisible later applies it
+            // together with its own value to _nodes.
             if (!_floraOn) return;                            // full hide owns the real layer
             foreach (var n in _nodes)
                 if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = vis;
@@ -713,6 +713,7 @@ namespace AshWorldMap
             _treeXf.Clear();
             _bakeQueue.Clear();
             _heroVis = true;
+            _detailVis = true;
             _grassSpecies = null;
             _grassActive = false;
             _grassHidden = false;

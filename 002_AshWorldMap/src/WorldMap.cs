@@ -519,6 +519,7 @@ namespace AshWorldMap
                 else if (!mDown) _latchM = false;
 
                 WorldMap3DUI.Tick();
+                WorldMapUI.PanTick();
 
                 // These keys only act while a dev session is running and the globe is open. Their
                 // latches are not cleared while the globe is closed.
@@ -584,7 +585,7 @@ namespace AshWorldMap
         internal static void Log(string m)
         {
             // Logs go to ashworldmap.log in the temp folder and to the Godot console.
-            try { File.AppendAllText(Path.Combine(Path.GetTempPath(), "ashworldmap.log"), DateTime.Now.ToString("HH:mm:ss") + "  " + m + Environment.NewLine); } catch { }
+            try { File.AppendAllText(Path.Combine(Path.GetTempPath(), "ashworldmap.log"), DateTime.Now.ToString("HH:mm:ss") + "  " + m + System.Environment.NewLine); } catch { }
             try { Godot.GD.Print("[World Map] " + m); } catch { }
         }
     }

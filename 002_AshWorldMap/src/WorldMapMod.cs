@@ -75,6 +75,7 @@ namespace AshWorldMap
                 WorldMap3DUI.PregenAsync();
                 host.AddDevCommand("World Map", "Force-discover a random location", WorldMap.DevForceDiscover);
                 host.AddDevCommand("World Map", "Open / close the map", WorldMap3DUI.Toggle);
+                host.AddDevCommand("World Map", "Open / close the flat map", WorldMapUI.Toggle);
                 host.AddDevCommand("World Map", "Clear all map nodes", WorldMap.DevClearNodes);
                 WorldMap.Log($"World Map initialised through the {host.Route} — discovery feed + save-data + menu-bar button + dev commands + hotkeys (M = open map, J = expedition menu).");
             }

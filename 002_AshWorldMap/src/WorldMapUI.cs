@@ -45,6 +45,7 @@ internal static class WorldMapUI
         try
         {
             if (IsOpen) return;
+            DevView.ShowOnly(DevView.V.Flat);
             Node? root = GameRoot.MainNode;
             if (root == null) { WorldMap.Log("map UI: GameRoot.MainNode is null — can't open"); return; }
 

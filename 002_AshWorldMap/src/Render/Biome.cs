@@ -20,5 +20,11 @@ namespace AshWorldMap.Render
         River = 11,
         Rock = 12,
         Snow = 13,
+        // No biome: never a table index.
+        None = -1,
+        // Kinds that share a slot of the 14-slot weight tables with their nearest biome.
+        RiverFloor = River,
+        Mangrove = Water,
+        Lifegrove = Beach,
     }
 }

@@ -221,7 +221,7 @@ void fragment() {
             _atlas.Fill(new Color(0f, 0f, 0f, 0f));
             _started = true;
         }
-        catch (Exception ex) { WorldMapRenderLog.Log($"impostor begin failed: {ex.Message}"); _failed = true; }
+        catch (Exception ex) { WorldMapRenderLog.Log($"impostor begin failed: {ex.Message}"); _failed = true; Cleanup(); }
     }
 
     /// <summary>Advance by exactly ONE render frame. A tile capture is a TWO-frame exchange: (1) aim the camera and
