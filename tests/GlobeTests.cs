@@ -109,9 +109,7 @@ namespace AshWorldMap.Tests
             Vector3 up = root.GlobalPosition.Normalized();
 
             // Orbit from the home view (where the globe opens) to the marker by a right-drag.
-            Vector3 home = cam.GlobalPosition;
             Settle(2);
-            home = (home - Vector3.Zero).Normalized();
             var svc = Game.Find<SubViewportContainer>(Canvas("AshWorldMap3DCanvas")).Single();
             svc.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true });
             float yaw0 = Mathf.Atan2(0f, -0.982f), pitch0 = Mathf.Asin(0.187f);
