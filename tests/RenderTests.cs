@@ -17,9 +17,6 @@ namespace AshWorldMap.Tests
 
         private static BakedTerrain Bake(uint seed) => TerrainBaker.Bake(new HeightField(seed), Cfg, 48f, 24);
 
-        private static string ModDir(string sub) =>
-            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TerrainSplat).Assembly.Location), "..", sub));
-
         /// <summary>A caller's assets (asset 2 has no mesh) and content, prepared into draw groups.</summary>
         private sealed class Caller : IRenderAssetRegistry, ISectorContentSource
         {
@@ -70,33 +67,16 @@ namespace AshWorldMap.Tests
         }
 
         [Fact]
-        public void SplatMaterialNeedsEveryBiomeLayerAndCarriesTheBiomes()
+        public void SplatMaterialHoldsEveryShippedBiomeLayerAndCarriesTheBiomes()
         {
             var bt = Bake(8u);
-            string dir = ModDir("biome");
-            string[] names = { "tundra_01", "moss_rock_01", "snow_packed_01", "plains_dry_01", "grass_wild_01", "forest_floor_01", "sand_desert_01",
-                "savanna_01", "grass_wild_03", "mud_01", "beach_01", "rock_mountain_01", "snow_fresh_01" };
-            bool made = !Directory.Exists(dir);
-            var laid = names.Where(f => !File.Exists(Path.Combine(dir, f + ".png"))).ToList();
-            try
-            {
-                // Any missing layer would shift the layer indices: no material. Blank layers are laid
-                // for the call only (shipped ones would feed the globe's own biome array too).
-                if (laid.Count > 0) Assert.Null(TerrainSplat.GetMaterial(bt, Cfg));
-                Directory.CreateDirectory(dir);
-                foreach (var f in laid) Image.CreateEmpty(1024, 1024, false, Image.Format.Rgb8).SavePng(Path.Combine(dir, f + ".png"));
-                var mat = TerrainSplat.GetMaterial(bt, Cfg);
-                Assert.Equal(14, mat.GetShaderParameter("biome_arr").As<Texture2DArray>().GetLayers());
-                var ctl = mat.GetShaderParameter("control_tex").As<ImageTexture>().GetImage();
-                for (int row = 0; row < bt.N; row++)
-                    for (int col = 0; col < bt.N; col++)
-                        Assert.Equal((int)bt.Biomes[row * bt.N + col], Mathf.RoundToInt(ctl.GetPixel(col, row).R * 255f));
-            }
-            finally
-            {
-                foreach (var f in laid) File.Delete(Path.Combine(dir, f + ".png"));
-                if (made && Directory.Exists(dir)) Directory.Delete(dir);
-            }
+            // The shipped layers (blank placeholders) fill the array, TerrainRender's repeated mud_01 included.
+            var mat = TerrainSplat.GetMaterial(bt, Cfg);
+            Assert.Equal(14, mat.GetShaderParameter("biome_arr").As<Texture2DArray>().GetLayers());
+            var ctl = mat.GetShaderParameter("control_tex").As<ImageTexture>().GetImage();
+            for (int row = 0; row < bt.N; row++)
+                for (int col = 0; col < bt.N; col++)
+                    Assert.Equal((int)bt.Biomes[row * bt.N + col], Mathf.RoundToInt(ctl.GetPixel(col, row).R * 255f));
         }
 
         [Fact]
