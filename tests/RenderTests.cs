@@ -143,6 +143,13 @@ namespace AshWorldMap.Tests
                 var rock = Sp("Boulder");
                 Assert.Equal((1f, 0f, 0f, 0.1f, 0.25f), (rock.WeightFor(Biome.Rock), rock.WeightFor(Biome.River), rock.WeightFor(Biome.Water),
                     rock.WeightFor(Biome.Beach), rock.WeightFor(Biome.Tundra)));
+                // A textured rock massif's material culls back faces, so each facet winds clockwise seen from outside.
+                var massif = Sp("prop_rock_a").ImpostorSource[0].Item1.SurfaceGetArrays(0)[(int)Mesh.ArrayType.Vertex].AsVector3Array();
+                for (int k = 0; k < massif.Length; k += 3)
+                    Assert.True((massif[k + 1] - massif[k]).Cross(massif[k + 2] - massif[k]).Dot(massif[k] + massif[k + 1] + massif[k + 2]) <= 1e-5f);
+                // The skeleton's dorsal rays rise, fall and sweep out to both sides.
+                var bones = Sp("skeleton_desert").ImpostorSource[0].Item1.GetAabb();
+                Assert.True(bones.Size.Z > 1.1f && bones.End.Y < 0.6f, $"{bones}");
                 Assert.Equal(new[] { "Grass0", "Grass1" }, lib.Species.Where(s => s.IsGrass).Select(s => s.Name));
                 Assert.Equal((1f, 0f), (Sp("Grass1").WeightFor(Biome.Tropical), Sp("Grass1").WeightFor(Biome.Beach)));
                 var atlas = lib.Atlas;

@@ -69,20 +69,22 @@ namespace AshWorldMap.Tests
             Game.Reset();
             WorldMap.LoadSettlements();
             var farm = Discover("FarmA");
+            Discover("CampB");
             Discover("RuinC");
             string path = Path.Combine(Directory.CreateTempSubdirectory("ashworldmap-save").FullName, "world.sav");
             World.Active.Save(path);
 
             WorldMap.DevClearNodes();
             World.Active.Load(path);
-            Assert.Equal(new[] { "FarmA", "RuinC" }, WorldMap.AllNodes.Select(n => n.DecName));
+            Assert.Equal(new[] { "FarmA", "CampB", "RuinC" }, WorldMap.AllNodes.Select(n => n.DecName));
             Assert.Equal((farm.Lat, farm.Lon, farm.Kind), (WorldMap.AllNodes[0].Lat, WorldMap.AllNodes[0].Lon, WorldMap.AllNodes[0].Kind));
-            // The restored nodes hold their sites and ids: a new discovery takes neither.
+            // The restored nodes hold their sites and ids, the camp's site too though it was snapped
+            // onto land: a new discovery takes none of them.
             WorldMap.LoadSettlements();
             World.Active.Load(path);
             var next = Discover("BaseD");
-            Assert.True(next.Id > WorldMap.AllNodes.Take(2).Max(n => n.Id));
-            Assert.DoesNotContain(WorldMap.AllNodes.Take(2), n => (n.Lat, n.Lon) == (next.Lat, next.Lon));
+            Assert.True(next.Id > WorldMap.AllNodes.Take(3).Max(n => n.Id));
+            Assert.DoesNotContain(WorldMap.AllNodes.Take(3), n => (n.Lat, n.Lon) == (next.Lat, next.Lon));
 
             string mods = path + ".mods.json";
             File.WriteAllText(mods, File.ReadAllText(mods).Replace("\"Version\":1", "\"Version\":2"));

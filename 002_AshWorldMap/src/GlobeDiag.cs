@@ -215,7 +215,7 @@ vec3 biomeAvgB(float start, float cnt, float sel) {
             vec3 grn = biomeRatio((dst == 9.0) ? pcan : p, w, dst, dcn, dse);
             vec3 bk = clamp(Mc * mix(vec3(1.0), grn, dgstr), 0.0, 1.0);
             float bth = dw0 * 0.10;
-            float bcount = step(bth,wGr)+step(bth,wSand)+step(bth,wSav)+step(bth,wFor)+step(bth,wSwa)+step(bth,wRock)+step(bth,wSnow)+step(bth,wTun)+step(bth,wBad)+step(bth,wBea)+step(bth,wIce);
+            float bcount = step(bth,wGr)+step(bth,wSand)+step(bth,wSav)+step(bth,wFor)+step(bth,wSwa)+step(bth,wRock)+step(bth,wSnow)+step(bth,wTun)+step(bth,wDirt)+step(bth,wBad)+step(bth,wBea)+step(bth,wIce);
             vec3 dcol;
             if (diag_mode < 1.5) { float h = fract(dst * 0.1379); dcol = clamp(abs(fract(h + vec3(0.0, 0.6667, 0.3333)) * 6.0 - 3.0) - 1.0, 0.0, 1.0); }
             else if (diag_mode < 2.5) dcol = vec3(clamp(bcount / 6.0, 0.0, 1.0));

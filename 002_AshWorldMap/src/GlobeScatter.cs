@@ -65,9 +65,9 @@ namespace AshWorldMap
         public static void SetVisible(bool v)
         {
             _floraOn = v;
-            // Only base and grass nodes are toggled; the hero nodes keep their own visibility
-            // flag.
+            // Base and hero nodes show only where their own flags allow it as well.
             foreach (var n in _nodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v && _detailVis;
+            foreach (var n in _heroNodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v && _heroVis;
             foreach (var n in _grassNodes) if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = v;
             if (!v) GrassStatus = "off (flora hidden)";
         }
@@ -313,7 +313,7 @@ namespace AshWorldMap
                         // computation over the whole instance list.
                         AddGroup(_baker.Card, null, xs, bigAabb: true, into: _heroNodes);
                         for (int k = n0; k < _heroNodes.Count; k++)
-                            if (Godot.GodotObject.IsInstanceValid(_heroNodes[k])) _heroNodes[k].Visible = _heroVis;
+                            if (Godot.GodotObject.IsInstanceValid(_heroNodes[k])) _heroNodes[k].Visible = _heroVis && _floraOn;
                         _treeCardGroups++;
                     }
                 }
@@ -801,7 +801,7 @@ namespace AshWorldMap
         {
             if (vis == _heroVis) return;
             _heroVis = vis;
-            // While flora is hidden only the flag changes, and the nodes are left alone.
+            // While flora is hidden only the flag changes; SetVisible applies it to the nodes.
             if (!_floraOn) return;
             foreach (var n in _heroNodes)
                 if (Godot.GodotObject.IsInstanceValid(n)) n.Visible = vis;

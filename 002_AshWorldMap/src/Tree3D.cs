@@ -33,6 +33,7 @@ internal static class Tree3D
             // bottom pole.
             float phi = ri / (float)rings * Mathf.Pi;
             float sp = Mathf.Cos(phi), sr = Mathf.Sin(phi);
+            Vector3 ringJit = Vector3.Zero;
             for (int si = 0; si <= segs; si++)
             {
                 float th = si / (float)segs * Mathf.Tau;
@@ -40,7 +41,11 @@ internal static class Tree3D
                 var pos = c + new Vector3(n0.X * r, n0.Y * r * squash, n0.Z * r);
                 // Jitter of up to ±6% of r per axis. It draws three values from rng per vertex, so
                 // changing rings or segs changes every later random result from the same seed.
-                pos += new Vector3((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f) * (r * 0.12f);
+                var jit = new Vector3((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f) * (r * 0.12f);
+                // The seam copy and every point of a pole ring reuse the ring's first jitter, so they stay joined.
+                if (si == 0) ringJit = jit;
+                else if (si == segs || ri == 0 || ri == rings) jit = ringJit;
+                pos += jit;
                 // Blends from baseAo on the underside to 1 on top, so blob bottoms read as
                 // occluded.
                 float ao = baseAo + (1f - baseAo) * Mathf.Clamp(0.5f + 0.5f * n0.Y, 0f, 1f);

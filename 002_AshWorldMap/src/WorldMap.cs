@@ -455,10 +455,12 @@ namespace AshWorldMap
         /// never share a spot with restored ones.</summary>
         private static void ReconcileSites()
         {
+            // PlaceNode snaps a node off a wet site onto dry land, so each site is matched where that snap puts it.
+            var spots = Sites.ToDictionary(w => w, w => { var at = new MapNode { Label = "site", Lat = w.lat, Lon = w.lon }; SnapToLand(at); return at; });
             foreach (var n in Nodes)
                 if (!string.IsNullOrEmpty(n.State))
                     foreach (var site in Sites)
-                        if (!site.used && Math.Abs(site.lat - n.Lat) < 0.01f && Math.Abs(site.lon - n.Lon) < 0.01f) { site.used = true; break; }
+                        if (!site.used && Math.Abs(spots[site].Lat - n.Lat) < 0.01f && Math.Abs(spots[site].Lon - n.Lon) < 0.01f) { site.used = true; break; }
         }
 
         // --- save/load ---

@@ -138,7 +138,7 @@ namespace AshWorldMap
                 float z = Mathf.Sqrt(Mathf.Max(0f, 1f - rr));
                 // Lambert-style shade toward the upper-left light plus half of z; clamped to at
                 // least 0.25 so the dark side never goes black.
-                float level = Mathf.Clamp(0.35f + 0.75f * Mathf.Max(0f, -x * lightX - y * lightY + z * 0.5f), 0.25f, 1.0f);
+                float level = Mathf.Clamp(0.35f + 0.75f * Mathf.Max(0f, x * lightX + y * lightY + z * 0.5f), 0.25f, 1.0f);
                 // A fixed sine pattern as land, so the icon looks the same on every build.
                 bool land = Mathf.Sin(x * 6f + 1f) * Mathf.Cos(y * 5f - 2f) + Mathf.Sin((x + y) * 4.5f) > 0.25f;
                 var lit = land ? landGreen : oceanDeep;

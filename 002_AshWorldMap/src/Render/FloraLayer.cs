@@ -182,6 +182,10 @@ public sealed class FloraLayer
    /// <summary>Built instance groups, published by the scatter Task.</summary>
    private volatile Dictionary<int, List<FI>> _pending;
 
+   /// <summary>Bumped by each Begin; a scatter publishes only while its own number is current.</summary>
+   private int _gen;
+   private readonly object _publishLock = new();
+
    private bool _visible = true;
    private Node3D _world;
    private FloraLibrary _lib;
@@ -208,7 +212,9 @@ public sealed class FloraLayer
    /// nothing is placed and Ready turns true at once.</summary>
    public void Begin(Node3D world, BakedTerrain bt, FloraLibrary lib)
    {
-      _world = world; _lib = lib; _committed = false; _pending = null;
+      _world = world; _lib = lib; _committed = false;
+      int gen;
+      lock (_publishLock) { gen = ++_gen; _pending = null; }
       // Nothing to scatter: Ready turns true right away and Pump does nothing.
       if (lib == null || !lib.Loaded || bt == null) { _committed = true; return; }
       List<FloraSpecies> species = lib.Species;
@@ -220,15 +226,14 @@ public sealed class FloraLayer
             Dictionary<int, List<FI>> built = Scatter(bt, species, counts);
             // Counts are published before groups: Pump checks only _pending, so Commit may read
             // _pendingCounts once _pending is set.
-            _pendingCounts = counts;
-            _pending = built;
+            lock (_publishLock) { if (gen != _gen) return; _pendingCounts = counts; _pending = built; }
          }
          catch (System.Exception ex)
          {
             WorldMapRenderLog.Log("flora scatter err: " + ex.Message);
             // On failure an empty map is published so Pump still commits and Ready turns true
             // instead of waiting forever.
-            _pending = new Dictionary<int, List<FI>>();
+            lock (_publishLock) if (gen == _gen) _pending = new Dictionary<int, List<FI>>();
          }
       });
    }

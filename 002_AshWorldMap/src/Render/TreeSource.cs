@@ -280,12 +280,12 @@ void fragment() {
             // gets its own face normal and the value comes from the facet shape.
             void Tri(Vector3 p, Vector3 q, Vector3 s)
             {
-                // Winding p, q, s sets the facet normal direction. Reordering the vertices would
-                // flip the shading and the back-face culling.
+                // Winding p, q, s sets the outward facet normal. The vertices go out as p, s, q,
+                // clockwise seen from outside, which the engine takes as the front face.
                 var n = ((q - p).Cross(s - p)).Normalized();
                 st.SetNormal(n); st.SetUV(Vector2.Zero); st.AddVertex(p);
-                st.SetNormal(n); st.SetUV(Vector2.Zero); st.AddVertex(q);
                 st.SetNormal(n); st.SetUV(Vector2.Zero); st.AddVertex(s);
+                st.SetNormal(n); st.SetUV(Vector2.Zero); st.AddVertex(q);
             }
             st.Begin(Mesh.PrimitiveType.Triangles);
             for (int i = 0; i < rings; i++)
@@ -340,7 +340,7 @@ void fragment() {
                         // Rays sweep 2.6 rad (about 149°), so each fin rises and then curls back
                         // down toward its own side.
                         float ang = t2 * 2.6f;
-                        var curRay = baseFin + new Vector3(0, maxW * (1 - Mathf.Cos(ang)), dir * maxH * Mathf.Sin(ang));
+                        var curRay = baseFin + new Vector3(0, maxH * Mathf.Sin(ang), dir * maxW * (1 - Mathf.Cos(ang)));
                         // The end radius uses t2 + 1/6, one step ahead of the start. This keeps
                         // the taper continuous from segment to segment: the next segment's start
                         // equals this segment's end.
