@@ -959,8 +959,9 @@ namespace AshWorldMap
         {
             Color wall = new Color(0.62f, 0.58f, 0.5f, 1f);
             Color roof = accent.Darkened(0.25f);
-            // The thresholds compare against the SizeScale values above (0.55, 0.85, 1.25).
-            int count = s < 1.3f ? 4 : s < 2f ? 5 : 7;
+            // The thresholds split the SizeScale values above (0.55, 0.85, 1.25): 0.7 between small and
+            // medium, 1 between medium and large.
+            int count = s < 0.7f ? 4 : s < 1f ? 5 : 7;
             // The seed depends only on the building count. Every village with the same count gets
             // the same layout, and a rebuild reproduces it exactly.
             var rng = new System.Random(count * 131);
@@ -973,7 +974,7 @@ namespace AshWorldMap
                 float d = 0.8f + (float)rng.NextDouble() * 0.5f;
                 Building(root, Mathf.Cos(ang) * r, Mathf.Sin(ang) * r, w, h, d, wall, roof);
             }
-            if (s >= 2f)
+            if (s >= 1f)
             {
                 Building(root, 0f, 0f, 1.5f, 3.2f, 1.5f, new Color(0.5f, 0.48f, 0.46f, 1f), accent.Darkened(0.35f));
                 int posts = 16;
@@ -989,7 +990,7 @@ namespace AshWorldMap
         private static void BuildCamp(Node3D root, float s, Color accent)
         {
             Color tent = accent.Lightened(0.12f);
-            int tents = s < 1.3f ? 2 : 3;
+            int tents = s < 0.7f ? 2 : 3;
             for (int i = 0; i < tents; i++)
             {
                 float ang = i * 6.2831855f / tents + 0.4f;
@@ -1011,7 +1012,7 @@ namespace AshWorldMap
         {
             Color light = new Color(0.42f, 0.42f, 0.44f, 1f);
             Color dark = new Color(0.27f, 0.26f, 0.27f, 1f);
-            int count = s < 1.5f ? 3 : 4;
+            int count = s < 1f ? 3 : 4;
             // The fixed seed makes every ruin identical in shape and stable across rebuilds.
             var rng = new System.Random(7);
             for (int i = 0; i < count; i++)
@@ -1047,7 +1048,7 @@ namespace AshWorldMap
             Color wall = new Color(BStruct, 0.43f, BStruct, 1f);
             Color roof = accent.Darkened(0.2f);
             Building(root, 0f, 0f, 1.6f, 1.6f * (0.8f + s * 0.3f), 1.6f, wall, roof);
-            int barracks = s < 1.3f ? 2 : s < 2f ? 3 : 4;
+            int barracks = s < 0.7f ? 2 : s < 1f ? 3 : 4;
             for (int i = 0; i < barracks; i++)
             {
                 float ang = i * 6.2831855f / barracks + 0.5f;
@@ -1073,7 +1074,7 @@ namespace AshWorldMap
             Color metal = new Color(0.34f, 0.38f, 0.42f, 1f);
             Box(root, 0f, 1.4f * s, 0f, 0.9f, 2.8f * s, 0.9f, accent);
             Box(root, 0f, 0.4f, 0f, 1.6f, 0.8f, 1.6f, metal);
-            int pylons = s < 1.3f ? 4 : s < 2f ? 6 : 8;
+            int pylons = s < 0.7f ? 4 : s < 1f ? 6 : 8;
             for (int i = 0; i < pylons; i++)
             {
                 float ang = i * 6.2831855f / pylons;
@@ -1202,6 +1203,7 @@ namespace AshWorldMap
             // Dev and perf state is reset on every open, so readings from the last session do not
             // carry over.
             _debugMode = 0f;
+            _splatMat?.SetShaderParameter("debug_mode", _debugMode);
             _floraVisible = true;
             _devHud = false;
             _fpsEma = 0f;
@@ -1497,14 +1499,13 @@ namespace AshWorldMap
             // "back" tips from straight up (tilt 90°) toward south as tilt drops, so the oblique
             // view always looks north across the surface.
             Vector3 back = (dir * Mathf.Sin(tilt) - north * Mathf.Cos(tilt)).Normalized();
-            // zoomed in: focus on the surface point; zoomed out: focus on the globe centre
-            Vector3 focus = Vector3.Zero.Lerp(surface, 1f - ease);
+            // zoomed in: focus on the surface point; zoomed out: focus on the globe centre; MMB pan offsets it
+            Vector3 focus = Vector3.Zero.Lerp(surface, 1f - ease) + _target;
             // Reach is measured from the focus, not from the centre. At MinDist the eye sits alt =
             // 121 − 95 = 26 units back from the surface point. At MaxDist it sits 190 units back
             // from the origin.
             float reach = Mathf.Lerp(alt, _dist, ease);
             Vector3 eye = focus + back * reach;
-            _target = focus;
             _cam.LookAtFromPosition(eye, focus, north);
             _cam.Fov = _fov;
             // zoom_amp is 1 at MinDist and 0 at MaxDist. The splat shader uses it to scale
