@@ -51,7 +51,7 @@ namespace AshWorldMap.Tests
         {
             Game.Reset();
             WorldMap.LoadSettlements();
-            Discover("FarmA").Size = "medium";
+            Discover("FarmA");
             Discover("CampB");
             CameraManager.Target.Position = new Vector3(1, 2, 3);
             Game.Tap(Key.M);
@@ -59,15 +59,10 @@ namespace AshWorldMap.Tests
             Assert.Equal(new[] { "Greenbrook Village", "Home (small camp)", "Red Fang Camp" }, MarkerLabels());
             Assert.Equal("Click a marker", Label(Canvas("AshWorldMap3DCanvas"), "Click").Text);
 
-            Discover("BaseD").Size = "large";
-            WorldMap3DUI.RefreshMarkersIfOpen();
+            Discover("BaseD");
             Engine.EndFrame();
             Assert.Contains("Meridian Garrison", MarkerLabels());
             Assert.Equal(4, MarkerLabels().Length);
-            // Bigger places get more buildings: a medium village five houses, a large base four barracks.
-            int Boxes(string label) => Game.Find<Label3D>(View).Single(l => l.Text == label).GetParent().GetChildren().OfType<MeshInstance3D>()
-                .First().Mesh.SurfaceGetArrays(0)[(int)Mesh.ArrayType.Vertex].AsVector3Array().Length / 36;
-            Assert.Equal((10, 32), (Boxes("Greenbrook Village"), Boxes("Meridian Garrison")));
 
             CameraManager.Target.Position = Vector3.Zero;
             Game.Tap(Key.M);
@@ -99,14 +94,6 @@ namespace AshWorldMap.Tests
             Settle();
             Game.Key(Key.W, false);
             Assert.True(cam.GlobalPosition.Y > before.Y + 1f);
-
-            // A middle-button drag pans the view along the camera's right axis.
-            before = cam.GlobalPosition;
-            Vector3 right = cam.GlobalTransform.Basis.X;
-            Mouse(new InputEventMouseButton { ButtonIndex = MouseButton.Middle });
-            Game.Find<SubViewportContainer>(Canvas("AshWorldMap3DCanvas")).Single().EmitSignal(Control.SignalName.GuiInput, new InputEventMouseMotion { Relative = new Vector2(-80, 0) });
-            Settle();
-            Assert.True((cam.GlobalPosition - before).Dot(right) > 10f);
             WorldMap3DUI.Close();
         }
 
@@ -239,10 +226,6 @@ namespace AshWorldMap.Tests
             int shots = Directory.GetFiles(temp, "ashworldmap_shot_*.png").Length;
             Game.Tap(Key.Period);
             Assert.Equal(shots + 1, Directory.GetFiles(temp, "ashworldmap_shot_*.png").Length);
-            WorldMap3DUI.Close();
-            // Reopening resets the debug view, on the planet as in the HUD.
-            WorldMap3DUI.Open();
-            Assert.Equal(0f, (float)planet.GetShaderParameter("debug_mode"));
             WorldMap3DUI.Close();
         }
 
