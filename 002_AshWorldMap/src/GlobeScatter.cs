@@ -145,7 +145,7 @@ namespace AshWorldMap
                     // Fibonacci sphere: f steps evenly from just under +1 to just over −1, and the
                     // golden-angle turn spreads points with near-equal area. With 30000 points the
                     // first f is 1 − 1/30000.
-                    double f = 1.0 - (pi + 0.5) / (double)Points * 2.0;
+                    double f = 1.0 - (pi + 0.5) / Points * 2.0;
                     double rr = Math.Sqrt(Math.Max(0, 1 - f * f)), th = golden * pi;
                     Vector3 n = new Vector3((float)(Math.Cos(th) * rr), (float)f, (float)(Math.Sin(th) * rr));
                     Sample(n, out float elev, out float moist, out float temp, out bool land);
@@ -500,14 +500,12 @@ namespace AshWorldMap
                 Vector3 size = any.GetAabb().Size;
                 tileSize = Mathf.Max(0.1f, Mathf.Max(size.X, size.Z));
             }
-            float cell = GrassCell;
             // Tiles are scaled to cover a cell 2.1 times over, so neighbouring tiles overlap and
             // hide seams. For example a 2 m tile gives 1/2·2.1 = 1.05.
-            float xzScale = cell / tileSize * GrassOverlap;
-            float yScale = GrassHeight;
+            float xzScale = GrassCell / tileSize * GrassOverlap;
             // With a 60 m radius and 1 m cells, half is 60 and the grid is 121×121. The clamp
             // keeps it between 9 and 261 cells across if the constants change.
-            int half = Mathf.Clamp((int)(GrassPatchRadius / cell), 4, 130);
+            int half = Mathf.Clamp((int)(GrassPatchRadius / GrassCell), 4, 130);
             int W = 2 * half + 1;
             float r2 = GrassPatchRadius * GrassPatchRadius;
             bool[] grassy = new bool[W * W];
@@ -518,7 +516,7 @@ namespace AshWorldMap
             {
                 for (int gi = -half; gi <= half; gi++)
                 {
-                    float lx = gi * cell, lz = gj * cell;
+                    float lx = gi * GrassCell, lz = gj * GrassCell;
                     if (lx * lx + lz * lz > r2) continue;
                     Vector3 dir = (anchor * _radius + tx * lx + tz * lz).Normalized();
                     Sample(dir, out _, out float moist, out float temp, out bool land);
@@ -552,9 +550,9 @@ namespace AshWorldMap
                     hash = hash >> 1 & int.MaxValue;
                     Mesh mesh = meshes[hash % meshes.Length];
                     float h = heights[(gj + half) * W + (gi + half)];
-                    Vector3 dir = (anchor * _radius + tx * (gi * cell) + tz * (gj * cell)).Normalized();
+                    Vector3 dir = (anchor * _radius + tx * (gi * GrassCell) + tz * (gj * GrassCell)).Normalized();
                     Vector3 pos = dir * (_radius * (1f + h * MtnHeight * DispFactor));
-                    Basis basis = OutwardBasis(dir) * new Basis(Vector3.Up, Mathf.DegToRad(rot)) * Basis.FromScale(new Vector3(xzScale, yScale, xzScale));
+                    Basis basis = OutwardBasis(dir) * new Basis(Vector3.Up, Mathf.DegToRad(rot)) * Basis.FromScale(new Vector3(xzScale, GrassHeight, xzScale));
                     if (!byMesh.TryGetValue(mesh, out var list))
                     {
                         list = new List<Transform3D>();
@@ -821,7 +819,7 @@ namespace AshWorldMap
             double golden = Math.PI * (3.0 - Math.Sqrt(5.0));
             for (int pi = 0; pi < CanopyPoints; pi++)
             {
-                double f = 1.0 - (pi + 0.5) / (double)CanopyPoints * 2.0;
+                double f = 1.0 - (pi + 0.5) / CanopyPoints * 2.0;
                 double rr = Math.Sqrt(Math.Max(0, 1 - f * f)), th = golden * pi;
                 Vector3 n = new Vector3((float)(Math.Cos(th) * rr), (float)f, (float)(Math.Sin(th) * rr));
                 Sample(n, out _, out float moist, out float temp, out bool land);
@@ -834,7 +832,7 @@ namespace AshWorldMap
                 if (p <= 0f || rng.NextDouble() > p) continue;
                 // Bins are about 1/12 of the unit sphere wide per axis. They exist only to find
                 // the densest forest spot; no canopy is drawn here.
-                var key = ((int)Math.Round((double)(n.X * 12f)), (int)Math.Round((double)(n.Y * 12f)), (int)Math.Round((double)(n.Z * 12f)));
+                var key = ((int)Math.Round(n.X * 12f), (int)Math.Round(n.Y * 12f), (int)Math.Round(n.Z * 12f));
                 if (!_canopyBins.TryGetValue(key, out var bin)) bin = (0, Vector3.Zero);
                 _canopyBins[key] = (bin.n + 1, bin.sum + n);
             }
@@ -867,7 +865,7 @@ namespace AshWorldMap
             double golden = Math.PI * (3.0 - Math.Sqrt(5.0));
             for (int pi = 0; pi < HeroPoints; pi++)
             {
-                double f = 1.0 - (pi + 0.5) / (double)HeroPoints * 2.0;
+                double f = 1.0 - (pi + 0.5) / HeroPoints * 2.0;
                 double rr = Math.Sqrt(Math.Max(0, 1 - f * f)), th = golden * pi;
                 Vector3 n = new Vector3((float)(Math.Cos(th) * rr), (float)f, (float)(Math.Sin(th) * rr));
                 Sample(n, out _, out float moist, out float temp, out bool land);
@@ -935,7 +933,7 @@ namespace AshWorldMap
             int placed = 0;
             for (int pi = 0; pi < HeroPoints; pi++)
             {
-                double f = 1.0 - (pi + 0.5) / (double)HeroPoints * 2.0;
+                double f = 1.0 - (pi + 0.5) / HeroPoints * 2.0;
                 double rr = Math.Sqrt(Math.Max(0, 1 - f * f)), th = golden * pi;
                 Vector3 n = new Vector3((float)(Math.Cos(th) * rr), (float)f, (float)(Math.Sin(th) * rr));
                 Sample(n, out _, out float moist, out float temp, out bool land);
@@ -993,7 +991,7 @@ namespace AshWorldMap
             int placed = 0;
             for (int pi = 0; pi < HeroPoints; pi++)
             {
-                double f = 1.0 - (pi + 0.5) / (double)HeroPoints * 2.0;
+                double f = 1.0 - (pi + 0.5) / HeroPoints * 2.0;
                 double rr = Math.Sqrt(Math.Max(0, 1 - f * f)), th = golden * pi;
                 Vector3 n = new Vector3((float)(Math.Cos(th) * rr), (float)f, (float)(Math.Sin(th) * rr));
                 Sample(n, out _, out float moist, out float temp, out bool land);

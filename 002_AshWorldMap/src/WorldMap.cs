@@ -267,10 +267,10 @@ namespace AshWorldMap
             try
             {
                 // The mask files sit one folder above the assembly.
-                var _dir = Path.GetDirectoryName(typeof(WorldMap).Assembly.Location);
+                var dir = Path.GetDirectoryName(typeof(WorldMap).Assembly.Location);
 
                 // ---- control.png — required; without it nodes are not snapped. ----
-                string maskPath = Path.GetFullPath(Path.Combine(_dir, "..", "control.png"));
+                string maskPath = Path.GetFullPath(Path.Combine(dir, "..", "control.png"));
                 if (!File.Exists(maskPath)) { Log("land mask: control.png not found"); return; }
                 var img = Godot.Image.LoadFromFile(maskPath);
                 // The flag is already set, so a null image also leaves _land null for good.
@@ -282,7 +282,7 @@ namespace AshWorldMap
                         _land[y * _lw + x] = img.GetPixel(x, y).A > 0.5f;        // alpha above 0.5 = dry land
 
                 // ---- water.png — optional water-depth mask. ----
-                string wp = Path.GetFullPath(Path.Combine(_dir, "..", "water.png"));
+                string wp = Path.GetFullPath(Path.Combine(dir, "..", "water.png"));
                 try
                 {
                     if (File.Exists(wp))
@@ -311,7 +311,7 @@ namespace AshWorldMap
                 catch (Exception wex) { _wet = null; GD.Print("[worldmap] water mask FAILED: " + wex.Message); }
 
                 // lon_off/lon_sign/lat_sign calibration. Absent → the defaults above stand.
-                string calibPath = Path.GetFullPath(Path.Combine(_dir, "..", "globe_settings.json"));
+                string calibPath = Path.GetFullPath(Path.Combine(dir, "..", "globe_settings.json"));
                 if (File.Exists(calibPath))
                 {
                     // A malformed calibration file is ignored. Keys read before the failure keep
@@ -338,7 +338,6 @@ namespace AshWorldMap
         /// </summary>
         private static bool DryLand(int x, int y)
         {
-            const float waterCoreCut = WaterCoreCut;
             for (int k = -WaterClearPx; k <= WaterClearPx; k++)
             {
                 int yy = y + k;
@@ -361,7 +360,7 @@ namespace AshWorldMap
                         // keeps rounding at the far edge inside the array.
                         int wx = Math.Clamp((int)((xx + 0.5f) / _lw * _ww), 0, _ww - 1);
                         int wy = Math.Clamp((int)((yy + 0.5f) / _lh * _wh), 0, _wh - 1);
-                        if (_wet[wy * _ww + wx] >= waterCoreCut) return false;
+                        if (_wet[wy * _ww + wx] >= WaterCoreCut) return false;
                     }
                 }
             }

@@ -130,9 +130,7 @@ internal static class WorldMapUI
                     TooltipText = $"{n.Label} [{n.Status}]",
                 };
                 Paint(pin, StatusColor(n.Status));
-                // Each pin's handler gets its own copy of the node it selects.
-                MapNode captured = n;
-                pin.Pressed += () => Select(captured);
+                pin.Pressed += () => Select(n);
                 _content.AddChild(pin);
 
                 var label = new Label
@@ -338,8 +336,8 @@ internal static class WorldMapUI
         var sb = new StyleBoxFlat
         {
             BgColor = c,
-            CornerRadiusTopLeft = (int)(Marker / 2), CornerRadiusTopRight = (int)(Marker / 2),
-            CornerRadiusBottomLeft = (int)(Marker / 2), CornerRadiusBottomRight = (int)(Marker / 2),
+            CornerRadiusTopLeft = Marker / 2, CornerRadiusTopRight = Marker / 2,
+            CornerRadiusBottomLeft = Marker / 2, CornerRadiusBottomRight = Marker / 2,
             BorderWidthTop = 1, BorderWidthBottom = 1, BorderWidthLeft = 1, BorderWidthRight = 1,
             BorderColor = new Color(0, 0, 0, 0.6f),
         };

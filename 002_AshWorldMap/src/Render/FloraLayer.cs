@@ -304,8 +304,7 @@ public sealed class FloraLayer
                if (fl < RiparianFlowMin) continue;
                // Acceptance ramps linearly from 0 at flow 0.42 to 0.95 at 0.62 and above; e.g.
                // flow 0.52 gives 0.5 * 0.95 = 0.475.
-               float riparAccept = Mathf.Clamp((fl - RiparianFlowMin) / (RiverFlowCap - RiparianFlowMin), 0f, 1f) * 0.95f;
-               accept = riparAccept;
+               accept = Mathf.Clamp((fl - RiparianFlowMin) / (RiverFlowCap - RiparianFlowMin), 0f, 1f) * 0.95f;
             }
             else if (kind == Kind.Accent)
             {
@@ -494,7 +493,7 @@ public sealed class FloraLayer
    {
       // Each input is multiplied by its own odd constant before mixing, so swapping i and j gives
       // a different hash.
-      ulong x = (ulong)a * 0x9E3779B97F4A7C15UL ^ (ulong)b * 0xC2B2AE3D27D4EB4FUL ^ (ulong)c * 0x165667B19E3779F9UL;
+      ulong x = a * 0x9E3779B97F4A7C15UL ^ b * 0xC2B2AE3D27D4EB4FUL ^ c * 0x165667B19E3779F9UL;
       x = (x ^ (x >> 30)) * 0xBF58476D1CE4E5B9UL;
       x = (x ^ (x >> 27)) * 0x94D049BB133111EBUL;
       return x ^ (x >> 31);
@@ -503,5 +502,5 @@ public sealed class FloraLayer
    /// <summary>
    /// Takes 16 bits from the given shift and maps them to [0, 1); 1 itself is never returned.
    /// </summary>
-   private static float Frac(ulong h, int shift) => (float)((h >> shift) & 0xFFFF) / 65536f;
+   private static float Frac(ulong h, int shift) => ((h >> shift) & 0xFFFF) / 65536f;
 }
