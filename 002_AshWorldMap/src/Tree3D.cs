@@ -113,11 +113,11 @@ internal static class Tree3D
         }
         for (int si = 0; si < sides; si++)
         {
-            int i0 = start + si * 2;
-            // b0 is the top of edge si, and b1 and t1 are the base and top of the next edge.
-            int b0 = i0 + 1, b1 = i0 + 2, t1 = i0 + 3;
-            Idx.Add(i0); Idx.Add(b1); Idx.Add(b0);
-            Idx.Add(b0); Idx.Add(b1); Idx.Add(t1);
+            int b0 = start + si * 2;
+            // b0 and t0 are the base and top of edge si, and b1 and t1 those of the next edge.
+            int t0 = b0 + 1, b1 = b0 + 2, t1 = b0 + 3;
+            Idx.Add(b0); Idx.Add(b1); Idx.Add(t0);
+            Idx.Add(t0); Idx.Add(b1); Idx.Add(t1);
         }
     }
 

@@ -26,11 +26,11 @@ public sealed class FloraLayer
    /// <summary>Upper end of the riparian ramp; also the relative height where the snow tint starts.</summary>
    private const float RiverFlowCap = 0.62f;
    /// <summary>One placed instance: transform plus tint.</summary>
-   private readonly struct FI
+   private readonly struct PlacedInstance
    {
-      public readonly Transform3D X;
-      public readonly Color C;
-      public FI(Transform3D x, Color c) { X = x; C = c; }
+      public readonly Transform3D Transform;
+      public readonly Color Tint;
+      public PlacedInstance(Transform3D transform, Color tint) { Transform = transform; Tint = tint; }
    }
 
    /// <summary>Placement classes — each scatter pass filters by which species it may plant.</summary>
@@ -172,15 +172,15 @@ public sealed class FloraLayer
    /// <summary>Committed MultiMesh instance nodes, kept so Clear() can QueueFree each one.</summary>
    private readonly List<MultiMeshInstance3D> _instances = new();
 
-   /// <summary>Committed FI groups by species index, retained after Commit so SetImpostorCard can
+   /// <summary>Committed PlacedInstance groups by species index, retained after Commit so SetImpostorCard can
    /// build a card group without re-running Scatter. Null until Commit and after Clear.</summary>
-   private Dictionary<int, List<FI>> _committedGroups;
+   private Dictionary<int, List<PlacedInstance>> _committedGroups;
 
    /// <summary>Impostor cards that landed before Commit; flushed in Commit.</summary>
    private readonly Dictionary<int, Mesh> _readyCards = new();
 
    /// <summary>Built instance groups, published by the scatter Task.</summary>
-   private volatile Dictionary<int, List<FI>> _pending;
+   private volatile Dictionary<int, List<PlacedInstance>> _pending;
 
    /// <summary>Bumped by each Begin; a scatter publishes only while its own number is current.</summary>
    private int _gen;
@@ -223,7 +223,7 @@ public sealed class FloraLayer
          try
          {
             int[] counts = new int[5];
-            Dictionary<int, List<FI>> built = Scatter(bt, species, counts);
+            Dictionary<int, List<PlacedInstance>> built = Scatter(bt, species, counts);
             // Counts are published before groups: Pump checks only _pending, so Commit may read
             // _pendingCounts once _pending is set.
             lock (_publishLock) { if (gen != _gen) return; _pendingCounts = counts; _pending = built; }
@@ -233,7 +233,7 @@ public sealed class FloraLayer
             WorldMapRenderLog.Log("flora scatter err: " + ex.Message);
             // On failure an empty map is published so Pump still commits and Ready turns true
             // instead of waiting forever.
-            lock (_publishLock) if (gen == _gen) _pending = new Dictionary<int, List<FI>>();
+            lock (_publishLock) if (gen == _gen) _pending = new Dictionary<int, List<PlacedInstance>>();
          }
       });
    }
@@ -248,9 +248,9 @@ public sealed class FloraLayer
    }
 
    /// <summary>Runs the five placement passes (grass, plants, riparian, accents, rocks).</summary>
-   private static Dictionary<int, List<FI>> Scatter(BakedTerrain bt, List<FloraSpecies> species, int[] kindCounts)
+   private static Dictionary<int, List<PlacedInstance>> Scatter(BakedTerrain bt, List<FloraSpecies> species, int[] kindCounts)
    {
-      Dictionary<int, List<FI>> g = new();
+      Dictionary<int, List<PlacedInstance>> g = new();
       float half = bt.Half;
       ScatterPass(bt, species, half, GrassSpacing, 28193u, Kind.Grass, g, kindCounts);
       ScatterPass(bt, species, half, PlantSpacing, 37287u, Kind.Plant, g, kindCounts);
@@ -264,7 +264,7 @@ public sealed class FloraLayer
    /// jitter, acceptance, species pick, scale and rotation all come from the cell hash.</summary>
    private static void ScatterPass(BakedTerrain bt, List<FloraSpecies> species, float half,
       float spacing, uint salt, Kind kind,
-      Dictionary<int, List<FI>> g, int[] kindCounts)
+      Dictionary<int, List<PlacedInstance>> g, int[] kindCounts)
    {
       // Cells per side truncate, so the far edge strip narrower than one spacing is only reached
       // by jitter; e.g. half 100, spacing 3 gives 66 cells covering -100..98.
@@ -345,8 +345,8 @@ public sealed class FloraLayer
             Transform3D t = new(bas, new Vector3(x, gy, z));
             float t01 = bt.Temp01At(x, z);
             Color col = Variation(b, isRock, gy, bt.Amplitude, t01, h2, kind == Kind.Riparian, sapling);
-            if (!g.TryGetValue(si, out List<FI> w)) g[si] = w = new List<FI>();
-            w.Add(new FI(t, col));
+            if (!g.TryGetValue(si, out List<PlacedInstance> w)) g[si] = w = new List<PlacedInstance>();
+            w.Add(new PlacedInstance(t, col));
             kindCounts[(int)kind]++;
          }
       }
@@ -377,7 +377,7 @@ public sealed class FloraLayer
       RenderThread.AssertMain("FloraLayer.BuildImpostorGroup");
       if (_world == null || _committedGroups == null) return;
       // A species with no placed instances gets no card node and is not counted in ImpostorGroups.
-      if (!_committedGroups.TryGetValue(si, out List<FI> inst) || inst.Count == 0) return;
+      if (!_committedGroups.TryGetValue(si, out List<PlacedInstance> inst) || inst.Count == 0) return;
       if (card.GetSurfaceCount() > 0
          && card.SurfaceGetMaterial(0) is ShaderMaterial cardMat)
       {
@@ -433,17 +433,17 @@ public sealed class FloraLayer
 
    /// <summary>Main thread: adds body and leaf MultiMeshes per species group, publishes the
    /// counts, then builds any impostor cards that arrived early.</summary>
-   private void Commit(Dictionary<int, List<FI>> groups)
+   private void Commit(Dictionary<int, List<PlacedInstance>> groups)
    {
       RenderThread.AssertMain("FloraLayer.Commit");
       if (_world == null) return;
       int total = 0;
-      foreach (KeyValuePair<int, List<FI>> kv in groups)
+      foreach (KeyValuePair<int, List<PlacedInstance>> kv in groups)
       {
          // Keys are indices into the species list captured in Begin, so the library's list must
          // keep the same order until Commit.
          FloraSpecies sp = _lib.Species[kv.Key];
-         List<FI> inst = kv.Value;
+         List<PlacedInstance> inst = kv.Value;
          if (inst.Count == 0) continue;
          // Body and leaf are separate nodes sharing the same instance list, so GroupCount rises by
          // up to two per species.
@@ -466,7 +466,7 @@ public sealed class FloraLayer
    }
 
    /// <summary>Adds one MultiMeshInstance3D under the world node for a mesh and its instances.</summary>
-   private void AddSubmesh(string name, Mesh mesh, Material mat, List<FI> inst)
+   private void AddSubmesh(string name, Mesh mesh, Material mat, List<PlacedInstance> inst)
    {
       // A species with no leaf or body mesh just skips that node.
       if (mesh == null) return;
@@ -479,8 +479,8 @@ public sealed class FloraLayer
       };
       for (int i = 0; i < inst.Count; i++)
       {
-         mm.SetInstanceTransform(i, inst[i].X);
-         mm.SetInstanceColor(i, inst[i].C);
+         mm.SetInstanceTransform(i, inst[i].Transform);
+         mm.SetInstanceColor(i, inst[i].Tint);
       }
       // New nodes take the current toggle state, so flora added after hiding stays hidden.
       MultiMeshInstance3D mmi = new() { Multimesh = mm, Name = "Flora_" + name, Visible = _visible };

@@ -386,8 +386,8 @@ void fragment() {
         {
             // Only species actually added are counted. Every helper returns before Species.Add
             // when its texture or mesh is missing.
-            int _propCount = 0;
-            var _sharedMat = Tree3D.FoliageMat();
+            int propCount = 0;
+            var sharedMat = Tree3D.FoliageMat();
             var bark = new Color(0.32f, 0.23f, 0.16f);
             var birchBark = new Color(0.82f, 0.8f, 0.74f);
             var white = new Color(1f, 1f, 1f);
@@ -436,8 +436,8 @@ void fragment() {
             AddFlower("flower_blue_straight", new[] { B(Biome.Grassland, 0.11f), B(Biome.TemperateForest, 0.05f), B(Biome.Tundra, 0.05f) }, 0.5f);
             AddFlower("flower_mix_straight", new[] { B(Biome.Grassland, 0.1f), B(Biome.Savanna, 0.06f) }, 0.45f);
 
-            WorldMapRenderLog.Log($"flora props(hy3d): {_propCount} real 3D species loaded");
-            return _propCount;
+            WorldMapRenderLog.Log($"flora props(hy3d): {propCount} real 3D species loaded");
+            return propCount;
 
             // A prop mesh from a GLB, scaled so its largest extent is `targetH`. trunkFrac > 0 recolours it low→high
             // by height on the shared foliage material; otherwise it is baked with a lit solid / texture material.
@@ -451,7 +451,7 @@ void fragment() {
                 // and the mesh is the impostor source. A positive trunkFrac recolours the vertices
                 // and uses the shared foliage material.
                 bool bakedTwoTone = trunkFrac <= 0f;
-                if (!bakedTwoTone) { mesh = RecolorProp(mesh, true, low, high, trunkFrac); mat = _sharedMat; }
+                if (!bakedTwoTone) { mesh = RecolorProp(mesh, true, low, high, trunkFrac); mat = sharedMat; }
                 else { var pt = propTex != null ? LoadBiomeTexture(propTex) : null; mat = pt != null ? TreeSource.PropTexLit(pt, low, 2.2f) : TreeSource.SolidLit(low); }
                 var ab = mesh.GetAabb(); float sz = Mathf.Max(ab.Size.X, Mathf.Max(ab.Size.Y, ab.Size.Z));
                 // The scale factor maps the largest extent to targetH. It is multiplied into the
@@ -461,35 +461,35 @@ void fragment() {
                 var sp = new FloraSpecies{ Name = name ?? glb, IsRock = false, IsTree = tall, IsCardTree = true, Baked = bakedTwoTone, SinkFrac = sink, MinScale = f*minS, MaxScale = f*maxS, BiomeWeight = WeightsFor(biomes)};
                 sp.BodyMesh = mesh; sp.AltMat = mat;
                 if (bakedTwoTone) sp.ImpostorSource = new List<(Mesh, Material)>{ (mesh, mat) };
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
 
             // The sparse flower pass — a flat ground quad carrying a flower texture, alpha-cutout so only the petals show.
             void AddFlower(string tex, BW[] biomes, float size)
             {
-                var ge = LoadFloraTexture(tex);
-                if (ge == null) { WorldMapRenderLog.Log("flower MISSING " + tex); return; }
+                var flower = LoadFloraTexture(tex);
+                if (flower == null) { WorldMapRenderLog.Log("flower MISSING " + tex); return; }
                 var mesh = FlowerQuad(size);
-                var smat = new StandardMaterial3D { AlbedoTexture = ge, Transparency = BaseMaterial3D.TransparencyEnum.AlphaScissor,
+                var smat = new StandardMaterial3D { AlbedoTexture = flower, Transparency = BaseMaterial3D.TransparencyEnum.AlphaScissor,
                     AlphaScissorThreshold = 0.4f, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
                     CullMode = BaseMaterial3D.CullModeEnum.Disabled, TextureFilter = BaseMaterial3D.TextureFilterEnum.LinearWithMipmaps };
                 var sp = new FloraSpecies { Name = tex, IsRock = false, IsTree = false, IsCardTree = true, MinScale = 0.8f, MaxScale = 1.5f, BiomeWeight = WeightsFor(biomes) };
                 sp.BodyMesh = mesh; sp.AltMat = smat;
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
 
             // Baked card tree: conifer or broadleaf assembled from a leaf texture, drawn through its impostor.
             void AddTree(string species, bool conifer, string leafTex, BW[] biomes, float minS, float maxS, Color foliageTint, Color barkTint, int seed, bool flatTop = false)
             {
-                var ge = LoadFloraTexture(leafTex);
-                if (ge == null) { WorldMapRenderLog.Log("foliage MISSING " + leafTex); return; }
-                var src = conifer ? TreeSource.Conifer(ge, foliageTint, barkTint, seed, 1f) : TreeSource.Broadleaf(ge, foliageTint, barkTint, seed, 1f, flatTop);
+                var leaf = LoadFloraTexture(leafTex);
+                if (leaf == null) { WorldMapRenderLog.Log("foliage MISSING " + leafTex); return; }
+                var src = conifer ? TreeSource.Conifer(leaf, foliageTint, barkTint, seed, 1f) : TreeSource.Broadleaf(leaf, foliageTint, barkTint, seed, 1f, flatTop);
                 var sp = new FloraSpecies { Name = species, IsRock = false, IsTree = true, IsCardTree = true, Baked = true, MinScale = minS, MaxScale = maxS, BiomeWeight = WeightsFor(biomes) };
                 sp.ImpostorSource = src;
                 // Baked species share the same placeholder quad as BodyMesh. What is drawn comes
                 // from ImpostorSource.
                 sp.BodyMesh = Billboard.Quad(1f, 0.7f);
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
 
             // Rocks: a deterministic displaced sphere, optionally textured, baked into the impostor.
@@ -497,12 +497,12 @@ void fragment() {
             {
                 // The rock texture is optional. A missing PNG yields null, and TreeSource.Rock
                 // receives null.
-                Texture2D mg = tex != null ? LoadBiomeTexture(tex) : null;
+                Texture2D rockTex = tex != null ? LoadBiomeTexture(tex) : null;
                 var sp = new FloraSpecies { Name = name, IsRock = false, IsTree = false, IsCardTree = true, Baked = true, SnowProp = snow,
                     MinScale = minS, MaxScale = maxS, BiomeWeight = WeightsFor(biomes) };
-                sp.ImpostorSource = TreeSource.Rock(mg, tint, seed, squash, 2.6f, 1f);
+                sp.ImpostorSource = TreeSource.Rock(rockTex, tint, seed, squash, 2.6f, 1f);
                 sp.BodyMesh = Billboard.Quad(1f, 0.7f);
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
 
             // A baked prop from a ready-made (mesh, material) source list.
@@ -512,18 +512,18 @@ void fragment() {
                     MinScale = minS, MaxScale = maxS, BiomeWeight = WeightsFor(biomes) };
                 sp.ImpostorSource = source;
                 sp.BodyMesh = Billboard.Quad(1f, 0.7f);
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
 
             // Leaf-spray bush: crossed card clumps from a leaf texture, baked like the trees.
             void AddBush(string name, string leafTex, BW[] biomes, float minS, float maxS, Color tint, int seed, int cards = 12, int clump = 3)
             {
-                var ge = LoadFloraTexture(leafTex);
-                if (ge == null) { WorldMapRenderLog.Log("bush foliage MISSING " + leafTex); return; }
+                var leaf = LoadFloraTexture(leafTex);
+                if (leaf == null) { WorldMapRenderLog.Log("bush foliage MISSING " + leafTex); return; }
                 var sp = new FloraSpecies { Name = name, IsRock = false, IsTree = false, IsCardTree = true, Baked = true, MinScale = minS, MaxScale = maxS, BiomeWeight = WeightsFor(biomes) };
-                sp.ImpostorSource = TreeSource.Bush(ge, tint, seed, 1f, cards, clump);
+                sp.ImpostorSource = TreeSource.Bush(leaf, tint, seed, 1f, cards, clump);
                 sp.BodyMesh = Billboard.Quad(1f, 0.7f);
-                Species.Add(sp); _propCount++;
+                Species.Add(sp); propCount++;
             }
         }
 

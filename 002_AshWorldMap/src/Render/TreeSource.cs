@@ -359,10 +359,10 @@ void fragment() {
                 // These side bones rise above and behind the skull (positive y, negative x), on
                 // the left for sd = -1 and on the right for sd = 1.
                 var jawHang = headBase + new Vector3(-0.02f, 0.12f, sd * 0.08f);
-                var kank = headBase + new Vector3(-0.2f, 0.2f, sd * 0.16f);
+                var jawBend = headBase + new Vector3(-0.2f, 0.2f, sd * 0.16f);
                 var jawTip = headBase + new Vector3(-0.34f, 0.1f, sd * 0.12f);
-                AddTube(st, jawHang, kank, 0.045f, 0.035f, 5);
-                AddTube(st, kank, jawTip, 0.035f, 0.02f, 5);
+                AddTube(st, jawHang, jawBend, 0.045f, 0.035f, 5);
+                AddTube(st, jawBend, jawTip, 0.035f, 0.02f, 5);
             }
             // Legs hang nearly straight under the torso rather than splaying wide.
             Leg(new Vector3(-0.58f, 0.1f, 0.06f), 1f);
