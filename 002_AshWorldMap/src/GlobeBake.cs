@@ -150,7 +150,7 @@ namespace AshWorldMap
         /// the cheap path runs.
         /// </summary>
         private const string LandcBlockNew =
-@"    // FREQUENCY SEPARATION (ground-texture-bake-fix.md): the macro land colour is BAKED (low-freq, with macro_var
+@"    // FREQUENCY SEPARATION: the macro land colour is BAKED (low-freq, with macro_var
     // folded in); the high-freq grain stays LIVE so it never blurs. The diagnostic artifact map proved the error is
     // confined to MIXED biome belts (single-biome interiors are already exact), so this uses a confidence-gated hybrid:
     // cheap macro x dominant-grain where one biome dominates, the EXACT live blend in the mixed belts, crossfaded.

@@ -156,14 +156,14 @@ uniform float lit = 1.0;        // 1 = apply sun (rocks/solids), 0 = flat (thin 
 uniform float triplanar = 0.0;  // 1 = sample albedo by WORLD position (rocks have no usable UVs); 0 = UV
 uniform float tri_scale = 0.35; // world-space texel density for triplanar
 uniform float brightness = 1.0; // foliage lift (plants read a touch dark unshaded vs the lit game)
-uniform float is_grass = 0.0;   // 1 = ground-cover grass: fade out + cull with camera distance (flora-spec §3)
+uniform float is_grass = 0.0;   // 1 = ground-cover grass: fade out + cull with camera distance
 uniform float fade_start = 55.0;
 uniform float fade_end = 95.0;
-uniform float mesh_fade_near = 0.0;  // LOD (flora-spec §3): dither-discard this real mesh as it gets far so its baked
+uniform float mesh_fade_near = 0.0;  // LOD: dither-discard this real mesh as it gets far so its baked
 uniform float mesh_fade_far = 0.0;   //   billboard card takes over (trees) / it culls (understory). 0,0 = never.
 uniform float billboard = 0.0;       // 1 = whole-tree card: upright cylindrical billboard about the instance radial-up
 
-varying vec3 v_inst;    // §2 per-instance variation colour from MultiMesh use_colors
+varying vec3 v_inst;    // per-instance variation colour from MultiMesh use_colors
 varying vec3 v_normal;  // world-space normal for the in-shader sun
 varying vec3 v_wpos;    // DISPLACED world position (camera distance for LOD fade / grass cull)
 varying vec3 v_tripos;  // UN-displaced world position — triplanar samples this so bark is locked to the surface
@@ -232,7 +232,7 @@ void fragment() {
             // distance. RGB/alpha recovers the true leaf colour (straight-alpha over black = premultiplied form).
             if (c.a > 0.001) c.rgb /= c.a;
         }
-        // grass ground-cover fades out + culls with distance — near-camera dressing only (flora-spec §3)
+        // grass ground-cover fades out + culls with distance — near-camera dressing only
         if (is_grass > 0.5) c.a *= 1.0 - smoothstep(fade_start, fade_end, distance(CAMERA_POSITION_WORLD, v_wpos));
         if (c.a < alpha_scissor) discard;
         col = c.rgb * mat_color * brightness;

@@ -105,7 +105,7 @@ public static class RenderThread
         // Unarmed (-1) means no check; once armed, any other thread throws instead of touching
         // scene nodes.
         if (_mainId != -1 && System.Environment.CurrentManagedThreadId != _mainId)
-            throw new System.InvalidOperationException($"RenderThread boundary violation in '{where}': scene-tree/RenderingServer touched off the main thread (INV-1).");
+            throw new System.InvalidOperationException($"RenderThread boundary violation in '{where}': scene-tree/RenderingServer touched off the main thread.");
     }
     private static int _mainId = -1;
 }

@@ -728,7 +728,7 @@ uniform float edge_noise = 0.004;
 uniform vec3  mood_tint = vec3(0.92, 0.94, 1.0);
 uniform float desaturate = 0.18;
 
-// Step 4 — full-res crisp override thresholds (mirror the bake)
+// full-res crisp override thresholds (mirror the bake)
 uniform float amplitude = 16.0;
 uniform float sea_level = 1.6;
 uniform float snow_base = 14.4;
@@ -766,8 +766,8 @@ void fragment() {
     float baseLayer = floor(ctl.r * 255.0 + 0.5);
     float temp = ctl.g;
 
-    // Step 4 — AUTHORITATIVE OVERRIDES recomputed at full fragment resolution (terrain-spec §6 soft-vs-crisp:
-    // biome↔biome is soft/jittered above; slope/height/water overrides are CRISP, from the exact fragment).
+    // AUTHORITATIVE OVERRIDES recomputed at full fragment resolution (soft vs crisp: biome↔biome is
+    // soft/jittered above; slope/height/water overrides are CRISP, from the exact fragment).
     float layer = baseLayer;
     bool beachOrRiver = abs(baseLayer - 10.0) < 0.5 || abs(baseLayer - 11.0) < 0.5;
     if (v_world.y < sea_level) {
