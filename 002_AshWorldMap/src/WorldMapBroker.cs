@@ -71,10 +71,10 @@ namespace AshWorldMap
             try
             {
                 float scale = 1.0f;
-                const string kMod = "ashforge.optics", kSystem = "ui.text_scale";
+                const string owner = "ashforge.optics", capability = "ui.text_scale";
                 // Asks for version 1 of the provider's ui.text_scale; without an answer the scale
                 // stays at 1.
-                if (host.TryQuery<float>(kMod, kSystem, 1, out float value))
+                if (host.TryQuery<float>(owner, capability, 1, out float value))
                     scale = value;
                 // NaN would get through the Math.Max/Math.Min clamp, so non-finite values are
                 // reset to 1 first.
