@@ -233,8 +233,8 @@ namespace AshWorldMap
                 float lon = Mathf.Atan2(-dir.Z, dir.X);
                 // The same equirect convention the splat shader uses with default tuning: u =
                 // lon/2π + 0.5, v = 0.5 − lat/π.
-                float u = Mathf.PosMod(lon / 6.2831855f + 0.5f, 1f);
-                float v = Mathf.Clamp(0.5f - lat / 3.1415927f, 0f, 1f);
+                float u = Mathf.PosMod(lon / Mathf.Tau + 0.5f, 1f);
+                float v = Mathf.Clamp(0.5f - lat / Mathf.Pi, 0f, 1f);
                 float alt = _cam == null ? 0f : _cam.GlobalPosition.Length() - Radius;
 
                 var sb = new System.Text.StringBuilder();
@@ -916,7 +916,7 @@ namespace AshWorldMap
         private static void Box(Node3D parent, float cx, float cy, float cz, float w, float h, float d, Color col)
         {
             if (_markerST == null) return;
-            float k = 0.4f * Mk;
+            float k = BStruct * Mk;
             // The k factor is 0.4·Mk ≈ 0.905 world units per settlement unit. Every builder's
             // coordinates and sizes are in those units.
             AddBoxTris(_markerST, new Vector3(cx * k, cy * k, cz * k), new Vector3(w * k, h * k, d * k), col);
@@ -967,7 +967,7 @@ namespace AshWorldMap
             var rng = new System.Random(count * 131);
             for (int i = 0; i < count; i++)
             {
-                float ang = i * 6.2831855f / count;
+                float ang = i * Mathf.Tau / count;
                 float r = (0.8f + (float)rng.NextDouble() * 0.9f) * s;
                 float h = (1f + (float)rng.NextDouble() * 1.2f) * (0.8f + s * 0.25f);
                 float w = 0.8f + (float)rng.NextDouble() * 0.5f;
@@ -981,8 +981,8 @@ namespace AshWorldMap
                 float wallR = (1.6f + s) * 0.95f;
                 for (int i = 0; i < posts; i++)
                 {
-                    float ang = i * 6.2831855f / posts;
-                    Box(root, Mathf.Cos(ang) * wallR, 0.45f, Mathf.Sin(ang) * wallR, 0.55f, 0.9f, 0.55f, new Color(0.45f, 0.43f, BStruct, 1f));
+                    float ang = i * Mathf.Tau / posts;
+                    Box(root, Mathf.Cos(ang) * wallR, 0.45f, Mathf.Sin(ang) * wallR, 0.55f, 0.9f, 0.55f, new Color(0.45f, 0.43f, 0.4f, 1f));
                 }
             }
         }
@@ -993,7 +993,7 @@ namespace AshWorldMap
             int tents = s < 0.7f ? 2 : 3;
             for (int i = 0; i < tents; i++)
             {
-                float ang = i * 6.2831855f / tents + 0.4f;
+                float ang = i * Mathf.Tau / tents + 0.4f;
                 float r = 0.42f * s;
                 Box(root, Mathf.Cos(ang) * r, 0.2f, Mathf.Sin(ang) * r, 0.5f, 0.4f, 0.58f, tent);
             }
@@ -1017,7 +1017,7 @@ namespace AshWorldMap
             var rng = new System.Random(7);
             for (int i = 0; i < count; i++)
             {
-                float ang = i * 6.2831855f / count;
+                float ang = i * Mathf.Tau / count;
                 float r = 0.8f * s;
                 float h = 0.5f + (float)rng.NextDouble() * 0.9f;
                 Box(root, Mathf.Cos(ang) * r, h * 0.5f, Mathf.Sin(ang) * r, 0.8f, h, 0.7f, i % 2 == 0 ? light : dark);
@@ -1037,7 +1037,7 @@ namespace AshWorldMap
             Box(root, 0f, h * 0.5f, 0f, 0.4f, h, 0.4f, frame);
             for (int i = 0; i < 4; i++)
             {
-                float ang = i * 6.2831855f / 4f + 0.3f;
+                float ang = i * Mathf.Tau / 4f + 0.3f;
                 float r = 1f * s;
                 Box(root, Mathf.Cos(ang) * r, 0.3f, Mathf.Sin(ang) * r, 0.6f, 0.6f, 0.6f, ore);
             }
@@ -1045,13 +1045,13 @@ namespace AshWorldMap
 
         private static void BuildMilitary(Node3D root, float s, Color accent)
         {
-            Color wall = new Color(BStruct, 0.43f, BStruct, 1f);
+            Color wall = new Color(0.4f, 0.43f, 0.4f, 1f);
             Color roof = accent.Darkened(0.2f);
             Building(root, 0f, 0f, 1.6f, 1.6f * (0.8f + s * 0.3f), 1.6f, wall, roof);
             int barracks = s < 0.7f ? 2 : s < 1f ? 3 : 4;
             for (int i = 0; i < barracks; i++)
             {
-                float ang = i * 6.2831855f / barracks + 0.5f;
+                float ang = i * Mathf.Tau / barracks + 0.5f;
                 float r = 1.3f * s;
                 Building(root, Mathf.Cos(ang) * r, Mathf.Sin(ang) * r, 1.4f, 0.9f, 0.9f, wall, roof);
             }
@@ -1059,12 +1059,12 @@ namespace AshWorldMap
             float wallR = 1.7f + s;
             for (int i = 0; i < posts; i++)
             {
-                float ang = i * 6.2831855f / posts;
+                float ang = i * Mathf.Tau / posts;
                 Box(root, Mathf.Cos(ang) * wallR, 0.5f, Mathf.Sin(ang) * wallR, 0.5f, 1f, 0.5f, wall.Darkened(0.1f));
             }
             for (int i = 0; i < 4; i++)
             {
-                float ang = i * 6.2831855f / 4f + 0.78f;
+                float ang = i * Mathf.Tau / 4f + 0.78f;
                 Box(root, Mathf.Cos(ang) * wallR, 0.9f, Mathf.Sin(ang) * wallR, 0.7f, 1.8f, 0.7f, accent);
             }
         }
@@ -1077,7 +1077,7 @@ namespace AshWorldMap
             int pylons = s < 0.7f ? 4 : s < 1f ? 6 : 8;
             for (int i = 0; i < pylons; i++)
             {
-                float ang = i * 6.2831855f / pylons;
+                float ang = i * Mathf.Tau / pylons;
                 float r = 1.2f * s;
                 float h = 1.2f + i % 2 * 0.8f;
                 Box(root, Mathf.Cos(ang) * r, h * 0.5f, Mathf.Sin(ang) * r, 0.45f, h, 0.45f, i % 2 == 0 ? metal : accent.Darkened(0.2f));
@@ -1626,7 +1626,7 @@ namespace AshWorldMap
                 Vector3 home = HomeDir();
                 Vector3? dest = DestDirForDec(decName);
                 if (dest.HasValue)
-                    frac = Mathf.Acos(Mathf.Clamp(home.Normalized().Dot(dest.Value.Normalized()), -1f, 1f)) / 3.1415927f;
+                    frac = Mathf.Acos(Mathf.Clamp(home.Normalized().Dot(dest.Value.Normalized()), -1f, 1f)) / Mathf.Pi;
             }
             catch { }
             // The range runs from 0.5 days (same spot) to 12 days (antipode). At 90°, frac 0.5
@@ -1705,8 +1705,8 @@ namespace AshWorldMap
                 return new Vector3(cl * Mathf.Cos(lon), Mathf.Sin(lat), -cl * Mathf.Sin(lon));
             }
             // X in [0,1] wraps once around (X = 0 lands on +Z). Y = 0.5 is the equator.
-            float a = n.X * 6.2831855f;
-            float b = (n.Y - 0.5f) * 3.1415927f;
+            float a = n.X * Mathf.Tau;
+            float b = (n.Y - 0.5f) * Mathf.Pi;
             float cb = Mathf.Cos(b);
             // For example, home (X 0.5, Y 0.56) gives a = π and b = 0.06π ≈ 0.188 rad, so the
             // direction is ≈ (0, 0.187, −0.982): just north of the equator on −Z.
