@@ -79,8 +79,8 @@ namespace AshWorldMap
         private static Godot.Shader _globeShader;
         private static ShaderMaterial _splatMat;
         private static float[] _srgbLut;
-        private static bool _gvLoaded;
-        private static readonly Dictionary<string, float> _gv = new Dictionary<string, float>();   // shader overrides from globe_settings.json
+        private static bool _globeSettingsLoaded;
+        private static readonly Dictionary<string, float> _globeSettings = new Dictionary<string, float>();   // shader overrides from globe_settings.json
         /// <summary>
         /// The same light direction is passed to every planet and globe shader so all of them shade
         /// alike.
@@ -687,7 +687,7 @@ namespace AshWorldMap
             // The settings are loaded after the defaults are set, so any key in the JSON overrides
             // the value above.
             LoadGlobeSettings();
-            foreach (KeyValuePair<string, float> kv in _gv)
+            foreach (KeyValuePair<string, float> kv in _globeSettings)
                 mat.SetShaderParameter(kv.Key, kv.Value);
             _splatMat = mat;
             WorldMap.Log("planet: triplanar biome-splat (texture array) built");
@@ -696,21 +696,21 @@ namespace AshWorldMap
 
         private static void LoadGlobeSettings()
         {
-            if (_gvLoaded) return;
+            if (_globeSettingsLoaded) return;
             // The flag is set before the try, so a missing or malformed file is not retried until
             // restart.
-            _gvLoaded = true;
+            _globeSettingsLoaded = true;
             try
             {
                 string path = ModFilePath("globe_settings.json");
                 if (File.Exists(path))
                 {
                     // Every JSON value must be a number. Any other value type fails the whole file
-                    // and leaves _gv empty.
+                    // and leaves _globeSettings empty.
                     var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, float>>(File.ReadAllText(path));
                     if (values != null)
-                        foreach (KeyValuePair<string, float> kv in values) _gv[kv.Key] = kv.Value;
-                    WorldMap.Log($"globe settings loaded: {_gv.Count} values");
+                        foreach (KeyValuePair<string, float> kv in values) _globeSettings[kv.Key] = kv.Value;
+                    WorldMap.Log($"globe settings loaded: {_globeSettings.Count} values");
                 }
             }
             catch (Exception e) { WorldMap.Log("globe settings load fail: " + e.Message); }
@@ -2216,8 +2216,8 @@ void fragment() {
     // ---- RIVERS & LAKES (BAKED: real flow-accumulation drainage + basin lakes from water.png) ----
     // R=rivers, G=lakes, sampled by the same equirect lon/lat as the control map. Replaces the old
     // procedural noise streaks; the amount sliders stay as intensity multipliers.
-    // §6 CRISP water overrides — sharp river/lake edges recomputed per-fragment from the baked flow, NOT a soft
-    // wash (the spec: water edges 'never softened into mush'). Narrow smoothstep = razor edge; river_width sets
+    // CRISP water overrides — sharp river/lake edges recomputed per-fragment from the baked flow, NOT a soft
+    // wash (water edges are never softened into mush). Narrow smoothstep = razor edge; river_width sets
     // thickness, the amount sliders gate intensity. A touch of deepening toward the channel centre reads as depth.
     float landOnly = smoothstep(0.5, 0.62, landm);
     vec4 wt = texture(water_tex, fract(vec2(lon / 6.2831853 + 0.5, cv)));
@@ -2246,7 +2246,7 @@ void fragment() {
         }
         ALBEDO = dbg;
     } else {
-        // ── RELIEF LIGHTING (increment 2): a CRISP hillshade normal reconstructed from the baked elevation
+        // ── RELIEF LIGHTING: a CRISP hillshade normal reconstructed from the baked elevation
         // (the coarse mesh normal ln misses every mountain), valley ambient occlusion, and a warm-sun / cool-sky
         // split. All in-shader (the pipeline is UNSHADED) so it's immune to the game's global light grid.
         vec2 euv = fract(vec2(lon / 6.2831853 + 0.5, cv));
@@ -2262,7 +2262,7 @@ void fragment() {
         vec3 na = normalize(dn - east * (hR - hL) * relief - north * (hU - hD) * relief);
         vec3 N = normalize(mix(normalize(ln), na, 0.85));             // crisp mountain normal over the coarse mesh
         // ── FOREST CANOPY micro-relief: where forest, perturb N by the treetop albedo's luminance gradient so the flat
-        // canopy layer reads as rounded self-shading crowns (finding-3). Derivatives computed UNCONDITIONALLY (no branch —
+        // canopy layer reads as rounded self-shading crowns. Derivatives computed UNCONDITIONALLY (no branch —
         // GPU derivatives in a divergent branch are undefined); forestFrac just scales the effect to forest pixels.
         float clum = dot(landc, vec3(0.299, 0.587, 0.114));
         float cgx = dFdx(clum), cgy = dFdy(clum);
