@@ -24,7 +24,7 @@ namespace AshWorldMap
         private static SubViewport _sv;              // owns the 3D world (OwnWorld3D = true)
         private static SubViewportContainer _svc;
         private static Camera3D _cam;
-        private static readonly List<(MapNode n, Vector3 dir, MeshInstance3D m)> _markers = new List<(MapNode, Vector3, MeshInstance3D)>();
+        private static readonly List<(MapNode n, Vector3 pos, MeshInstance3D m)> _markers = new List<(MapNode, Vector3, MeshInstance3D)>();
         private static readonly List<Node3D> _markerRoots = new List<Node3D>();   // runtime roots whose children carry _markers meshes (so we can free them)
         private static Label _infoTitle, _infoStatus, _infoDesc;
         private static Button _travelBtn;
@@ -1176,8 +1176,8 @@ namespace AshWorldMap
         private static Vector3? DestDirForDec(string decName)
         {
             if (string.IsNullOrEmpty(decName)) return null;
-            foreach (var (n, dir, _) in _markers)
-                if (n.DecName == decName) return dir.Normalized();
+            foreach (var (n, pos, _) in _markers)
+                if (n.DecName == decName) return pos.Normalized();
             return null;
         }
 
