@@ -196,10 +196,10 @@ void fragment() {
             // through to the writable cache and then the bake.
             if (TryLoadAtlas(ReadOnlyCachePath))
             {
-                // Marks the atlas as read-only sourced so Finalize never writes it back to the
+                // Marks the atlas as read-only sourced so FinishAtlas never writes it back to the
                 // writable cache.
                 _loadedReadOnly = true;
-                Finalize();
+                FinishAtlas();
                 WorldMapRenderLog.Log($"impostor shipped hit: {System.IO.Path.GetFileName(ReadOnlyCachePath)}");
                 return;
             }
@@ -207,7 +207,7 @@ void fragment() {
             // CACHE CHECK: a cached baked atlas for this key replaces the whole per-tile bake.
             if (TryLoadAtlas(CachePath))
             {
-                Finalize();
+                FinishAtlas();
                 WorldMapRenderLog.Log($"impostor cache hit: {System.IO.Path.GetFileName(CachePath)}");
                 return;
             }
@@ -249,8 +249,8 @@ void fragment() {
                 _atlas.BlitRect(img, new Rect2I(0, 0, _tilePx, _tilePx), new Vector2I(col * _tilePx, row * _tilePx));
             }
             _t++; _sub = 0;
-            // Finalize runs exactly once, on the call that captures the last tile.
-            if (_t >= _n) Finalize();
+            // FinishAtlas runs exactly once, on the call that captures the last tile.
+            if (_t >= _n) FinishAtlas();
         }
         catch (Exception ex) { WorldMapRenderLog.Log($"impostor pump failed: {ex.Message}"); _failed = true; Cleanup(); }
     }
@@ -291,7 +291,7 @@ void fragment() {
         return true;
     }
 
-    private void Finalize()
+    private void FinishAtlas()
     {
         // persist the atlas once to the writable cache (never when it came from the read-only cache).
         if (!_loadedReadOnly && !string.IsNullOrEmpty(CachePath) && !File.Exists(CachePath))
